@@ -1,0 +1,8 @@
+#!/bin/sh
+# Builds every part, the stand-ins and the tests into out/; with "test", also runs all tests under mono.
+set -e
+cd "$(dirname "$0")"
+dotnet build DeploymentTools.sln -nologo -v q
+[ "$1" = test ] || exit 0
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+MONO_IOMAP=all mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" out/Tests.dll -parallel none

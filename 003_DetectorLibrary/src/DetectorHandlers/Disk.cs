@@ -6,7 +6,6 @@ using Detector.DataManagement;
 using System.Collections.Generic;
 using System.IO;
 using SRCommon;
-using DetectorLibrary.Common;
 
 namespace DetectorLibrary.DetectorHandlers
 {

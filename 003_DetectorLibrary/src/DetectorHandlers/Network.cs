@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using DetectorInterface;
 using Detector.DataManagement;
 using System.Data;
 using SRCommon;

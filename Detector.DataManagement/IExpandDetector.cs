@@ -1,0 +1,10 @@
+using Detector.DataManagement;
+
+namespace Detector.DetectorInterface
+{
+    /// <summary>A detector plug-in: it expands the detection table of the built-in handlers.</summary>
+    public interface IExpandDetector
+    {
+        ExtractedParamsTableWrap ExpandDetector(ExtractedParamsTableWrap detectorTable);
+    }
+}

@@ -1,0 +1,31 @@
+// Example host of the detector library: detects this machine in full, or one section by its
+// handler's name, and writes the table as ExtractedParamsDS XML (the format DetectorDevices
+// writes). Detector plug-ins are loaded from DetectorPlugin/ beside this program.
+using System;
+using Detector.DataManagement;
+using DetectorLibrary;
+using SRCommon;
+
+class Program
+{
+    static int Main(string[] args)
+    {
+        if (args.Length == 0)
+        {
+            Console.WriteLine("Usage: Detector.exe <output.xml> [handler name, e.g. Services]");
+            return 1;
+        }
+        DetectorManager manager = new DetectorManager(new ConnectionInfo());
+        ExtractedParamsTableWrap table = args.Length > 1
+            ? manager.GetSingleSection(args[1])
+            : manager.PerformFullDetection(args[0], Guid.NewGuid().ToString());
+        if (table == null)
+        {
+            Console.WriteLine(manager.IsConnected ? "No handler named " + args[1] : "Not connected");
+            return 1;
+        }
+        table.ParamsDS.WriteXml(args[0]);
+        Console.WriteLine("{0} parameters written to {1}", table.ParamsDS.ParamsTable.Rows.Count, args[0]);
+        return 0;
+    }
+}

@@ -82,7 +82,7 @@ namespace SRCommon
                 foreach (string name in names)
                 {
                     Type[] types = rows.Select(r => r.ContainsKey(name) ? r[name] : null).Where(v => v != null).Select(v => v.GetType()).Distinct().ToArray();
-                    table.Columns.Add(name, types.Length == 1 ? types[0] : typeof(object));
+                    table.Columns.Add(name, types.Length == 1 ? types[0] : types.Length == 0 ? typeof(string) : typeof(object));
                 }
                 foreach (var values in rows)
                 {

@@ -65,7 +65,7 @@ namespace DetectorLibrary
             stackProcessWatcherDel stackWatcher = stackProcessWatcher;
             // The watcher runs asynchronously and kills the process by name after the timeout.
             // Killing it closes stdout, so ReadToEnd below returns instead of blocking forever.
-            stackWatcher.BeginInvoke(toolName, null, null);
+            stackWatcher.BeginInvoke(this.toolName, null, null);
             ProcessStartInfo processStartInfo = new ProcessStartInfo();
 
             processStartInfo.UseShellExecute = false;
@@ -87,9 +87,8 @@ namespace DetectorLibrary
 
         private bool stackProcessWatcher(string processName)
         {
-            // Uses the name as passed in, possibly a full path; GetProcessesByName wants the bare
-            // name without ".exe". A name with no ".ex" makes LastIndexOf return -1 and Substring
-            // throw.
+            // Takes the bare file name; GetProcessesByName wants it without ".exe". A name with no
+            // ".ex" makes LastIndexOf return -1 and Substring throw.
             processName = processName.Substring(0, processName.LastIndexOf(".ex")); // Remove '.exe'
             int idx;
             Thread.Sleep(2000); // Stop here for a while to give a chance to the process to start running.

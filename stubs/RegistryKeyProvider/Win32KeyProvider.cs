@@ -1,6 +1,7 @@
 // Stand-in for the registry key provider that Applications.cs reads the registry through: a
-// machine's root key (this machine's only) and its subkeys in the 64-bit or the 32-bit view, over
-// Microsoft.Win32.RegistryKey.
+// machine's root key (this machine's only) and its subkeys in the native or the 32-bit
+// (Wow6432Node) view, over Microsoft.Win32.RegistryKey. Where the registry has no views (Mono),
+// the 32-bit view of SOFTWARE is read under SOFTWARE\Wow6432Node as Windows redirects it.
 using System;
 
 namespace Microsoft.Win32
@@ -8,7 +9,7 @@ namespace Microsoft.Win32
     public interface IRegistryKeyProvider
     {
         int ValueCount { get; }
-        IRegistryKeyProvider OpenSubKey(string name, bool writable, bool is64Bit);
+        IRegistryKeyProvider OpenSubKey(string name, bool writable, bool wow6432Node);
         string[] GetSubKeyNames();
         object GetValue(string name, object defaultValue);
         void Close(bool flush);
@@ -41,13 +42,15 @@ namespace Microsoft.Win32
             get { return key == null ? 0 : key.ValueCount; }
         }
 
-        /// <summary>The subkey in the chosen view, or null when it does not exist.</summary>
-        public IRegistryKeyProvider OpenSubKey(string name, bool writable, bool is64Bit)
+        /// <summary>The subkey in the native or the 32-bit view, or null when it does not exist.</summary>
+        public IRegistryKeyProvider OpenSubKey(string name, bool writable, bool wow6432Node)
         {
             RegistryKey subKey;
             if (key == null)
             {
-                using (RegistryKey root = RegistryKey.OpenBaseKey(hive, is64Bit ? RegistryView.Registry64 : RegistryView.Registry32))
+                if (wow6432Node && Type.GetType("Mono.Runtime") != null && name.StartsWith(@"SOFTWARE\", StringComparison.OrdinalIgnoreCase))
+                    name = @"SOFTWARE\Wow6432Node\" + name.Substring(9);
+                using (RegistryKey root = RegistryKey.OpenBaseKey(hive, wow6432Node ? RegistryView.Registry32 : RegistryView.Registry64))
                     subKey = root.OpenSubKey(name, writable);
             }
             else

@@ -335,9 +335,9 @@ namespace DetectorLibrary.DetectorHandlers
                     paramItems.AddRange(EnumFeatures(lpProductBuf.ToString()));
                     paramItems.AddRange(EnumPatches(lpProductBuf.ToString()));
 
-                    // The loop stops on InvalidParameter or once the index passes 1000. So at most
-                    // 1002 calls are made, and NoMoreItems on its own does not end the loop.
-                    if ((e == MsiError.InvalidParameter) || (iProductIndex > 1000))
+                    // The loop stops on NoMoreItems, on InvalidParameter or once the index passes
+                    // 1000, so at most 1002 calls are made.
+                    if ((e == MsiError.NoMoreItems) || (e == MsiError.InvalidParameter) || (iProductIndex > 1000))
                     {
                         _continue = false;
                     }
@@ -571,10 +571,9 @@ namespace DetectorLibrary.DetectorHandlers
                     try
                     {
                         Logger.Debug(@"ExtractApplicationsRegLocal - current appName is " + appName);                        
-                        // The path has a doubled backslash between the base key and appName. The
-                        // value count from this key decides whether a nameless entry is skipped
+                        // The value count from this key decides whether a nameless entry is skipped
                         // below.
-                        int valueCount = localRegistry.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + "\\" + appName, false, is64Bit).ValueCount;                        
+                        int valueCount = localRegistry.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + appName, false, is64Bit).ValueCount;                        
                         string appNamePath = string.Format("{0}{1}", @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\", appName);
                         Logger.Debug(@"ExtractApplicationsRegLocal - current appNamePath is " + appNamePath);                        
                         IRegistryKeyProvider itemKey = localRegistry.OpenSubKey(appNamePath, false ,is64Bit);

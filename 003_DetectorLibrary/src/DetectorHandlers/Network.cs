@@ -460,10 +460,9 @@ namespace DetectorLibrary.DetectorHandlers
 						// ID 3 and adapter 3 gets 1.
 						retVal.Add(new ParamItem("NIC" + tmpNetId, "Network ID",(networkCounter + 1 - int.Parse(tmpNetId.ToString())).ToString()));  // CR - bug 9879
 
-   						// tmpIP holds the last configuration row read, not this adapter's.
-   						// NetConnectionStatus "2" means connected, and with DHCP off this marks a
-   						// static IP in use.
-   						if (tmpIP != string.Empty && tmpMac.ToLower(CultureInfo.InvariantCulture) == "false" && NetConnectionStatus == "2")  // CR - bug 9879
+   						// An adapter with an IP address, NetConnectionStatus "2" (connected) and DHCP
+   						// off marks a static IP in use.
+   						if (ConfigurationParams[tmpBindValue + "IPAddress"].ToString() != string.Empty && tmpMac.ToLower(CultureInfo.InvariantCulture) == "false" && NetConnectionStatus == "2")  // CR - bug 9879
                             nonDHCPInUse = true;
 
                         // Added once per bound adapter, so several "Active NIC with Static IP"

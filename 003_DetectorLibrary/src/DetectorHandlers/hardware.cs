@@ -516,7 +516,7 @@ namespace DetectorLibrary.DetectorHandlers
                 paramItems.Add(ExtractSingleRowParam("HW", Description, table, "Description"));
                 paramItems.Add(ExtractSingleRowParam("HW", ExtClock, table, "ExtClock"));
                 paramItems.Add(ExtractSingleRowParam("HW", SocketDesignation, table, "SocketDesignation"));
-                paramItems.Add(ExtractSingleRowParam("HW", Version, table, " Version"));
+                paramItems.Add(ExtractSingleRowParam("HW", Version, table, "Version"));
                 paramItems.Add(ExtractSingleRowParam("HW", ProcessorType, table, "ProcessorType"));
                 // On OS major version 6 and above, the per-processor NumberOfCores and
                 // NumberOfLogicalProcessors values from the first row are used.

@@ -12,7 +12,10 @@ namespace Syravex.Impact360.HFR_Common
         SP,
         HFR,
         MINOR,
-        MAJOR
+        MAJOR,
+        PAT,
+        UpgradeKit,
+        NewInstall
     };
 
     public class RolesUtils

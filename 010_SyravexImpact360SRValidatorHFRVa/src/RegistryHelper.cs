@@ -8,7 +8,8 @@ using Syravex.Impact360.SRValidator.Common;
 namespace Syravex.Impact360.SRValidator.HFRValidationPlugin
 {
 	/// <summary>
-	/// Reads and writes string values under HKEY_LOCAL_MACHINE.
+	/// Reads and writes string values under HKEY_LOCAL_MACHINE. In a 32-bit process the keys are
+	/// subject to WOW64 redirection.
 	/// </summary>
 	class RegistryHelper
 	{

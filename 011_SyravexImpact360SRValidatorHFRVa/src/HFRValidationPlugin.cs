@@ -338,35 +338,3 @@ namespace Syravex.Impact360.SRValidator.HFRValidationPlugin
         }
     }
 }
-
-namespace Syravex.Impact360.SRValidator.HFRValidationPlugin.LastDBMetaData
-{
-    #region LastDBMetaData
-
-    [Serializable()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://tempuri.org/ComponentProperties.xsd")]
-    [System.Xml.Serialization.XmlRootAttribute(Namespace = "http://tempuri.org/ComponentProperties.xsd", IsNullable = false)]
-    public class ComponentProperties
-    {
-
-        private ComponentPropertiesComponentPropertiesTable[] itemsField;
-
-        [System.Xml.Serialization.XmlElementAttribute("ComponentPropertiesTable")]
-        public ComponentPropertiesComponentPropertiesTable[] Items
-        {
-            get
-            {
-                return this.itemsField;
-            }
-            set
-            {
-                this.itemsField = value;
-            }
-        }
-    }
-
-    #endregion
-}

@@ -3,6 +3,10 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build DeploymentTools.sln -nologo -v q
+for lib in advapi32 msi; do
+    gcc -shared -fPIC -O2 -o out/lib$lib.so stubs/native/$lib.c stubs/native/monoreg.c -lcrypt
+done
+gcc -shared -fPIC -O2 -o out/libkernel32.so stubs/native/kernel32.c
 [ "$1" = test ] || exit 0
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
-MONO_IOMAP=all mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" out/Tests.dll -parallel none
+MONO_IOMAP=all mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" out/Tests.dll -parallel none -noshadow

@@ -15,7 +15,7 @@ namespace SRCommon
         [DllImport("advapi32.dll", SetLastError = true)]
         static extern bool LogonUser(string lpszUsername, string lpszDomain, string lpszPassword, int dwLogonType, int dwLogonProvider, out IntPtr phToken);
 
-        [DllImport("kernel32.dll", SetLastError = true)]
+        [DllImport("kernel32", SetLastError = true)]
         static extern bool CloseHandle(IntPtr hObject);
 
         /// <summary>A value under HKEY_LOCAL_MACHINE, or null when the key or the value is missing.</summary>

@@ -109,6 +109,42 @@ namespace Tests
         }
 
         [Fact]
+        public void MsiProductsFeaturesAndPatches()
+        {
+            string product = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{90150000-0011-0000-0000-0000000FF1CE}";
+            Support.SetRegistry(Path.Combine(dir, "reg"), product, "DisplayName", "Office", "DisplayVersion", "15.0.4569.1506", "WindowsInstaller", 1,
+                "Features", new[] { "Word", "Clipart:2" }, "Patches", new[] { "{11111111-2222-3333-4444-555555555555}|KB1|1|1", "{66666666-2222-3333-4444-555555555555}|KB0|2|0" });
+            var applications = Detect("Applications", out _)["Applications"];
+            Assert.Equal("Yes", applications["{90150000-0011-0000-0000-0000000FF1CE} Word"]);
+            Assert.False(applications.ContainsKey("{90150000-0011-0000-0000-0000000FF1CE} Clipart"));
+            Assert.Equal("15.0.4569.1506", applications["KB1"]);
+            Assert.Equal("1506", applications["Office - Patch 1"]);
+            Assert.False(applications.ContainsKey("KB0"));
+        }
+
+        [Fact]
+        public void AccountChecksLogTheAccountOn()
+        {
+            using (var accounts = new Accounts())
+            {
+                string open = Path.Combine(dir, "open");
+                Directory.CreateDirectory(open);
+                System.Diagnostics.Process.Start("chmod", "777 " + open).WaitForExit();
+                string output = Path.Combine(dir, "check.xml");
+                foreach (var check in new[] { new[] { "/folderaccess " + accounts.User + " " + Accounts.Password + " " + open, "true" },
+                    new[] { "/folderaccess " + accounts.User + " " + Accounts.Password + " " + dir, "false" },
+                    new[] { "/folderaccess " + accounts.User + " wrong " + open, "false" },
+                    new[] { "/permission " + accounts.Admin + " " + Accounts.Password + " 2 true", "true" },
+                    new[] { "/permission " + accounts.User + " " + Accounts.Password + " 2 true", "false" },
+                    new[] { "/permission " + accounts.User + " " + Accounts.Password + " 2 false", "true" } })
+                {
+                    Assert.Equal(0, Support.Run("Detector.exe", output + " " + check[0], env, out _, dir));
+                    Assert.Equal(check[1], Read(output).Values.Single().Values.Single());
+                }
+            }
+        }
+
+        [Fact]
         public void FailingHandlerIsLoggedAndOthersRun()
         {
             File.Delete(Path.Combine(dir, "win", "system32", "msi.dll"));

@@ -65,7 +65,7 @@ namespace Tests
                 }
                 else
                 {
-                    element.Add(new XAttribute("type", value is int ? "int" : value is long ? "qword" : "string"), value.ToString());
+                    element.Add(new XAttribute("type", value is int ? "int" : "string"), value.ToString());
                 }
                 doc.Add(element);
             }

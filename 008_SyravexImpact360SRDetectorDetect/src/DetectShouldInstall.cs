@@ -720,7 +720,8 @@ namespace Syravex.Impact360.SRDetector.DetectShouldInstall
                     // which ends the search.
                     for (uint i = 0; i < 2; ++i)
                     {
-                        sbName = new StringBuilder();
+                        cchName = 1024;
+                        sbName = new StringBuilder((int)cchName);
                         if (RegEnumKeyEx(registryKeyHandle, i, sbName, ref cchName, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, out lpftLastWriteTime) != 0)
                             break;
                         if (sbName.ToString().StartsWith("11"))

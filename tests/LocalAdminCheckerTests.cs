@@ -1,0 +1,36 @@
+using System.Collections.Generic;
+using System.IO;
+using Xunit;
+
+namespace Tests
+{
+    public class LocalAdminCheckerTests
+    {
+        static string Check(string user, string password)
+        {
+            string dir = Support.TempDir();
+            foreach (string file in new[] { "LocalAdminChecker.exe", "libadvapi32.so", "libkernel32.so" })
+                File.Copy(Path.Combine(Support.Out, file), Path.Combine(dir, file));
+            Support.Run(Path.Combine(dir, "LocalAdminChecker.exe"), ". " + user + " " + password, new Dictionary<string, string>(), out _, dir);
+            return File.ReadAllText(Path.Combine(dir, "AdminChecker.log"));
+        }
+
+        [Fact]
+        public void ChecksAdminUserAndPassword()
+        {
+            using (var accounts = new Accounts())
+            {
+                string admin = Check(accounts.Admin, Accounts.Password);
+                Assert.Contains("Identity after impersonation: " + accounts.Admin, admin);
+                Assert.Contains("IMSA is admin!!", admin);
+                Assert.Contains("SUCCESS", admin);
+
+                string user = Check(accounts.User, Accounts.Password);
+                Assert.Contains("The user " + accounts.User + " is not local administrator", user);
+                Assert.DoesNotContain("SUCCESS", user);
+
+                Assert.Contains("Incorrect User Name or Password. Error code: 1326", Check(accounts.Admin, "wrong"));
+            }
+        }
+    }
+}

@@ -7,6 +7,7 @@ for lib in advapi32 msi; do
     gcc -shared -fPIC -O2 -o out/lib$lib.so stubs/native/$lib.c stubs/native/monoreg.c -lcrypt
 done
 gcc -shared -fPIC -O2 -o out/libkernel32.so stubs/native/kernel32.c
+cp out/libadvapi32.so out/DetectorPlugin/
 [ "$1" = test ] || exit 0
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 MONO_IOMAP=all mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" out/Tests.dll -parallel none -noshadow

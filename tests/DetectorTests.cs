@@ -11,6 +11,7 @@ namespace Tests
     public class DetectorTests
     {
         readonly string dir = Support.TempDir();
+        readonly string host;
         readonly Dictionary<string, string> env;
 
         /// <summary>A class with instances written as "Name=value" or "Name:type=value" properties.</summary>
@@ -33,6 +34,7 @@ namespace Tests
 
         public DetectorTests()
         {
+            host = Support.Host(dir);
             new XElement("machine",
                 Class("Win32_OperatingSystem", new[] { "Name=Windows Server 2019|C:\\Windows|x", "Version=10.0.17763", "ServicePackMajorVersion:uint16=0", "TotalVisibleMemorySize:uint64=8388608" }),
                 Class("Win32_Processor", new[] { "Name=Xeon Gold", "Version=Model 85", "NumberOfCores:uint32=2", "NumberOfLogicalProcessors:uint32=4" }),
@@ -74,7 +76,7 @@ namespace Tests
         Dictionary<string, Dictionary<string, string>> Detect(string section, out string log)
         {
             string output = Path.Combine(dir, "out.xml");
-            Assert.Equal(0, Support.Run("Detector.exe", output + (section == null ? "" : " " + section), env, out _, dir));
+            Assert.Equal(0, Support.Run(Path.Combine(host, "Detector.exe"), output + (section == null ? "" : " " + section), env, out _, dir));
             log = File.ReadAllText(Path.Combine(dir, "Detector.log"));
             return Read(output);
         }
@@ -138,7 +140,7 @@ namespace Tests
                     new[] { "/permission " + accounts.User + " " + Accounts.Password + " 2 true", "false" },
                     new[] { "/permission " + accounts.User + " " + Accounts.Password + " 2 false", "true" } })
                 {
-                    Assert.Equal(0, Support.Run("Detector.exe", output + " " + check[0], env, out _, dir));
+                    Assert.Equal(0, Support.Run(Path.Combine(host, "Detector.exe"), output + " " + check[0], env, out _, dir));
                     Assert.Equal(check[1], Read(output).Values.Single().Values.Single());
                 }
             }

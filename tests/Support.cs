@@ -25,6 +25,16 @@ namespace Tests
             return dir;
         }
 
+        /// <summary>A copy of the built programs (not their plug-in folders) in a folder of the test's.</summary>
+        public static string Host(string dir)
+        {
+            string host = Path.Combine(dir, "host");
+            Directory.CreateDirectory(host);
+            foreach (string file in Directory.GetFiles(Out))
+                File.Copy(file, Path.Combine(host, Path.GetFileName(file)));
+            return host;
+        }
+
         public static int Run(string exe, string args, Dictionary<string, string> env, out string output, string workDir = null)
         {
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Out, exe) + "\" " + args);

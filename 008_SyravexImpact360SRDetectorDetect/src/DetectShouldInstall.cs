@@ -13,6 +13,7 @@ using System.Xml.Schema;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Syravex.Impact360.HFR_Common;
+using Syravex.Impact360.SRValidator.HFRValidationPlugin.LastDBMetaData;
 
 namespace Syravex.Impact360.SRDetector.DetectShouldInstall
 {

@@ -9,7 +9,8 @@ using System.Windows.Forms;
 
 using InformationCollectorExecutable.Modules;
 using InformationCollectorCommonLib.Common;
-using InformationCollectorCommonLib.Logging;
+using DatabaseInstallValidator;
+using DatabaseInstallValidator.Common;
 using InformationCollectorCommonLib.SqlUtils;
 using InformationCollectorCommonLib.ArgumentTypes;
 using InformationCollectorCommonLib;

@@ -1,6 +1,6 @@
 using InformationCollectorCommonLib.ArgumentTypes;
 using InformationCollectorCommonLib.Common;
-using InformationCollectorCommonLib.Logging;
+using DatabaseInstallValidator;
 using System;
 
 using System.ComponentModel;

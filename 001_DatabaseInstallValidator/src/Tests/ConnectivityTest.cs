@@ -181,7 +181,7 @@ namespace DatabaseInstallValidator.Tests
         }
 
 
-        protected bool test()
+        protected virtual bool test()
         {
             string query = "SELECT GETDATE();";
             SqlCommand command = new SqlCommand(query, SqlConnection);

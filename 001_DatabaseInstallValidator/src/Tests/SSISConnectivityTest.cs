@@ -53,8 +53,7 @@ namespace DatabaseInstallValidator.Tests
                     SqlConnection = new SqlConnection(ConnectivityTest.ConnectionString(ConnectionDetails));                    
                     MessageCollector.Instance.Add(SeverityType.Informational, "Opening connection to {0}", SqlConnection.ConnectionString);
                     SqlConnection.Open();
-                    // This calls the test method visible to this class; SSISVersionTest declares
-                    // its own test with new rather than override.
+                    // test() is virtual, so an SSISVersionTest runs its own SSIS check here.
                     isValid = test();
                 }
                 catch (SqlException e)

@@ -23,7 +23,7 @@ namespace DatabaseInstallValidator.Tests
         /// Reads the SSIS setup product code from the registry keys 90, 100 and 110 on the server
         /// through xp_regread.
         /// </summary>
-        protected bool test()
+        protected override bool test()
         {
             try
             {

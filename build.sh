@@ -9,5 +9,15 @@ done
 gcc -shared -fPIC -O2 -o out/libkernel32.so stubs/native/kernel32.c
 cp out/libadvapi32.so out/DetectorPlugin/
 [ "$1" = test ] || exit 0
+# The device of 002's tests is this machine: its SSH server on 127.0.0.1, started here when it is not running.
+if [ ! -e /run/sshd.pid ] && [ -x /usr/sbin/sshd ]; then
+    ssh-keygen -A >/dev/null
+    mkdir -p /run/sshd
+    /usr/sbin/sshd -o ListenAddress=127.0.0.1
+    started_sshd=yes
+fi
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
-MONO_IOMAP=all mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" out/Tests.dll -parallel none -noshadow
+status=0
+MONO_IOMAP=all mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" out/Tests.dll -parallel none -noshadow || status=$?
+[ -z "$started_sshd" ] || kill "$(cat /run/sshd.pid)"
+exit $status

@@ -5,7 +5,7 @@ using System.Security;
 namespace DatabaseInstallValidator.Common
 {
     /// <summary>Password handling, the Windows sign-in calls and the impersonation state of the validator.</summary>
-    public static class Helper
+    public class Helper
     {
         public const int LOGON32_LOGON_INTERACTIVE = 2;
         public const int LOGON32_PROVIDER_DEFAULT = 0;

@@ -103,17 +103,10 @@ namespace SRCommon
             try
             {
                 using (WindowsIdentity identity = new WindowsIdentity(token))
-                using (WindowsImpersonationContext context = identity.Impersonate())
+                using (identity.Impersonate())
                 {
-                    try
-                    {
-                        Logger.Info("Checking as " + WindowsIdentity.GetCurrent().Name);
-                        return check(identity);
-                    }
-                    finally
-                    {
-                        context.Undo();
-                    }
+                    Logger.Info("Checking as " + WindowsIdentity.GetCurrent().Name);
+                    return check(identity);
                 }
             }
             finally

@@ -171,13 +171,14 @@ namespace WindowsManagement
         /// Answers WQL: SELECT * | p1, p2 FROM Class [WHERE cond [AND cond ...]], where a condition is
         /// p = v, p &lt;&gt; v, p != v or p LIKE v, and v is '...' or "..." (with \ escapes), a number, TRUE or FALSE.
         /// </summary>
-        public List<List<KeyValuePair<string, object>>> Query(string wql)
+        public List<List<KeyValuePair<string, object>>> Query(string wql, out string className)
         {
             Match m = Regex.Match(wql, @"^\s*select\s+(.+?)\s+from\s+(\w+)\s*(?:where\b(.*))?$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!m.Success)
                 throw new System.Management.ManagementException("Invalid query");
+            className = m.Groups[2].Value;
             var conditions = Conditions(m.Groups[3].Value);
-            var rows = Read(m.Groups[2].Value).Where(row => conditions.All(c => c(row)));
+            var rows = Read(className).Where(row => conditions.All(c => c(row)));
             string select = m.Groups[1].Value.Trim();
             if (select == "*")
                 return rows.ToList();

@@ -197,8 +197,9 @@ namespace System.Management
         {
             if (!Scope.IsConnected)
                 Scope.Connect();
-            string className = System.Text.RegularExpressions.Regex.Match(Query.QueryString, @"from\s+(\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Groups[1].Value;
-            return new ManagementObjectCollection(new MachineFile().Query(Query.QueryString).Select(row => new ManagementObject(className, row)).ToList());
+            string className;
+            var rows = new MachineFile().Query(Query.QueryString, out className);
+            return new ManagementObjectCollection(rows.Select(row => new ManagementObject(className, row)).ToList());
         }
 
         public void Dispose()

@@ -88,10 +88,10 @@ namespace DatabaseInstallValidator.Common
         public void AutoSetMembers(object target)
         {
             var known = new List<string>();
-            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy;
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
             for (Type type = target.GetType(); type != null; type = type.BaseType)
             {
-                foreach (MemberInfo member in type.GetMembers(flags | BindingFlags.DeclaredOnly))
+                foreach (MemberInfo member in type.GetMembers(flags))
                 {
                     var attribute = (AutoSetMemberAttribute)Attribute.GetCustomAttribute(member, typeof(AutoSetMemberAttribute));
                     if (attribute == null || !(member is FieldInfo || member is PropertyInfo))

@@ -10,9 +10,7 @@ namespace SRCommon
     public static class Logger
     {
         public static void Debug(string message) { Write("DEBUG", message, null); }
-        public static void Debug(string message, Exception ex) { Write("DEBUG", message, ex); }
         public static void Info(string message) { Write("INFO", message, null); }
-        public static void Info(string message, Exception ex) { Write("INFO", message, ex); }
         public static void Warn(string message) { Write("WARN", message, null); }
         public static void Warn(string message, Exception ex) { Write("WARN", message, ex); }
         public static void Error(string message) { Write("ERROR", message, null); }

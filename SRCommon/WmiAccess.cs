@@ -151,26 +151,23 @@ namespace SRCommon
         }
 
         /// <summary>
-        /// The access control entries of a folder from Win32_LogicalFileAccess (Security, Trustee,
-        /// AccessMask), with the trustee's account name from Win32_SID: columns Trustee and Value.
-        /// Null when they cannot be read.
+        /// The access control entries of a folder, the Win32_LogicalFileAccess instances that refer to its
+        /// Win32_LogicalFileSecuritySetting (Trustee, AccessMask), with the trustee's account name from the
+        /// Win32_SID object that the Trustee path names: columns Trustee and Value. Null when they cannot be read.
         /// </summary>
         public DataTable GetDACLTable(string folder)
         {
-            DataTable entries = PerformQuery("SELECT * FROM Win32_LogicalFileAccess");
-            DataTable sids = PerformQuery("SELECT * FROM Win32_SID");
-            if (entries == null || sids == null)
+            DataTable entries = PerformQuery("REFERENCES OF {Win32_LogicalFileSecuritySetting.Path=\"" + folder.Replace("\\", "\\\\") + "\"} WHERE ResultClass = Win32_LogicalFileAccess");
+            if (entries == null)
                 return null;
             DataTable result = new DataTable("DACL");
             result.Columns.Add("Trustee", typeof(string));
             result.Columns.Add("Value", typeof(string));
             foreach (DataRow entry in entries.Rows)
             {
-                if (!string.Equals(KeyOf(entry["Security"].ToString(), "Path"), folder, StringComparison.OrdinalIgnoreCase))
-                    continue;
-                string sid = KeyOf(entry["Trustee"].ToString(), "SID");
-                DataRow account = sids.Rows.Cast<DataRow>().FirstOrDefault(r => r["SID"].ToString() == sid);
-                result.Rows.Add(account == null ? sid : account["AccountName"].ToString(), entry["AccessMask"].ToString());
+                ManagementObject account = new ManagementObject(scope, new ManagementPath(entry["Trustee"].ToString()), null);
+                account.Get();
+                result.Rows.Add(account["AccountName"] ?? KeyOf(entry["Trustee"].ToString(), "SID"), entry["AccessMask"].ToString());
             }
             return result;
         }

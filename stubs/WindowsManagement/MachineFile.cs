@@ -169,10 +169,18 @@ namespace WindowsManagement
 
         /// <summary>
         /// Answers WQL: SELECT * | p1, p2 FROM Class [WHERE cond [AND cond ...]], where a condition is
-        /// p = v, p &lt;&gt; v, p != v or p LIKE v, and v is '...' or "..." (with \ escapes), a number, TRUE or FALSE.
+        /// p = v, p &lt;&gt; v, p != v or p LIKE v, and v is '...' or "..." (with \ escapes), a number, TRUE or FALSE;
+        /// and REFERENCES OF {path} WHERE ResultClass = Class: the instances of the class with a property naming that object.
         /// </summary>
         public List<List<KeyValuePair<string, object>>> Query(string wql, out string className)
         {
+            Match r = Regex.Match(wql, @"^\s*references\s+of\s*\{(.*)\}\s*where\s+resultclass\s*=\s*(\w+)\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            if (r.Success)
+            {
+                className = r.Groups[2].Value;
+                string target = RelativePath(r.Groups[1].Value);
+                return Read(className).Where(row => row.Any(p => p.Value is string && string.Equals(RelativePath((string)p.Value), target, StringComparison.OrdinalIgnoreCase))).ToList();
+            }
             Match m = Regex.Match(wql, @"^\s*select\s+(.+?)\s+from\s+(\w+)\s*(?:where\b(.*))?$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!m.Success)
                 throw new System.Management.ManagementException("Invalid query");
@@ -185,6 +193,23 @@ namespace WindowsManagement
             string[] names = select.Split(',').Select(s => s.Trim()).ToArray();
             return rows.Select(row => names.Select(n => new KeyValuePair<string, object>(n,
                 row.FirstOrDefault(p => string.Equals(p.Key, n, StringComparison.OrdinalIgnoreCase)).Value)).ToList()).ToList();
+        }
+
+        /// <summary>The properties of the instance that an object path (Class.Key="v",Key2=5) names by its keys, or null.</summary>
+        public List<KeyValuePair<string, object>> ByPath(string objectPath)
+        {
+            string relative = RelativePath(objectPath);
+            string className = relative.Split('.')[0];
+            var keys = Regex.Matches(relative.Substring(className.Length), "(\\w+)=(?:\"((?:[^\"\\\\]|\\\\.)*)\"|([^,]*))").Cast<Match>()
+                .Select(k => new { Name = k.Groups[1].Value, Value = Regex.Replace(k.Groups[2].Value + k.Groups[3].Value, @"\\(.)", "$1") }).ToList();
+            return Read(className).FirstOrDefault(row => keys.All(k => row.Any(p => string.Equals(p.Key, k.Name, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(Convert.ToString(p.Value, CultureInfo.InvariantCulture), k.Value, StringComparison.OrdinalIgnoreCase))));
+        }
+
+        /// <summary>An object path without its \\server\namespace: part.</summary>
+        static string RelativePath(string objectPath)
+        {
+            return Regex.Replace(objectPath.Trim(), @"^(\\\\[^\\]*\\)?[\w\\]*:", "");
         }
 
         static List<Func<List<KeyValuePair<string, object>>, bool>> Conditions(string where)

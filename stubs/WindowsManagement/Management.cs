@@ -30,11 +30,9 @@ namespace System.Management
         public ManagementScope(string path, ConnectionOptions options)
         {
             Path = path;
-            Options = options;
         }
 
         public string Path { get; private set; }
-        public ConnectionOptions Options { get; private set; }
         public bool IsConnected { get; private set; }
 
         /// <summary>Only this machine can be reached: \\.\, \\localhost\ or its own name.</summary>
@@ -61,6 +59,20 @@ namespace System.Management
         public string QueryString { get; set; }
     }
 
+    public class ManagementPath
+    {
+        public ManagementPath(string path)
+        {
+            Path = path;
+        }
+
+        public string Path { get; private set; }
+    }
+
+    public class ObjectGetOptions
+    {
+    }
+
     public class PropertyData
     {
         internal PropertyData(string name, object value)
@@ -70,26 +82,16 @@ namespace System.Management
         }
 
         public string Name { get; private set; }
-        public object Value { get; set; }
-
-        public bool IsArray
-        {
-            get { return Value is Array; }
-        }
+        public object Value { get; private set; }
     }
 
     public class PropertyDataCollection : IEnumerable
     {
         readonly List<PropertyData> properties;
 
-        internal PropertyDataCollection(List<PropertyData> properties)
+        internal PropertyDataCollection(List<KeyValuePair<string, object>> values)
         {
-            this.properties = properties;
-        }
-
-        public int Count
-        {
-            get { return properties.Count; }
+            properties = values.Select(v => new PropertyData(v.Key, v.Value)).ToList();
         }
 
         public PropertyData this[string propertyName]
@@ -116,20 +118,14 @@ namespace System.Management
         internal ManagementBaseObject(string className, List<KeyValuePair<string, object>> values)
         {
             this.className = className;
-            Properties = new PropertyDataCollection(values.Select(v => new PropertyData(v.Key, v.Value)).ToList());
+            Properties = new PropertyDataCollection(values);
         }
 
-        public PropertyDataCollection Properties { get; private set; }
+        public PropertyDataCollection Properties { get; internal set; }
 
         public object this[string propertyName]
         {
             get { return Properties[propertyName].Value; }
-            set { Properties[propertyName].Value = value; }
-        }
-
-        public object GetPropertyValue(string propertyName)
-        {
-            return this[propertyName];
         }
 
         public override string ToString()
@@ -144,8 +140,28 @@ namespace System.Management
 
     public class ManagementObject : ManagementBaseObject
     {
+        readonly ManagementScope scope;
+        readonly ManagementPath path;
+
         internal ManagementObject(string className, List<KeyValuePair<string, object>> values) : base(className, values)
         {
+        }
+
+        public ManagementObject(ManagementScope scope, ManagementPath path, ObjectGetOptions options) : base(path.Path, new List<KeyValuePair<string, object>>())
+        {
+            this.scope = scope;
+            this.path = path;
+        }
+
+        /// <summary>Reads the instance that the path names by its key.</summary>
+        public void Get()
+        {
+            if (!scope.IsConnected)
+                scope.Connect();
+            var values = new MachineFile().ByPath(path.Path);
+            if (values == null)
+                throw new ManagementException("Not found");
+            Properties = new PropertyDataCollection(values);
         }
     }
 

@@ -29,11 +29,6 @@ namespace System.ServiceProcess
 
         public string ServiceName { get; private set; }
 
-        public string DisplayName
-        {
-            get { return (string)MachineFile.Get(Instance(new MachineFile()), "DisplayName"); }
-        }
-
         public ServiceControllerStatus Status
         {
             get

@@ -110,7 +110,7 @@ namespace SqlServerStandIn
                 switch (type)
                 {
                     case Tds.PreLogin:
-                        return PreLoginResponse();
+                        return PreLoginResponse(Version(server.Load()));
                     case Tds.Login7:
                         return Login(message);
                     case Tds.Sspi:
@@ -125,10 +125,15 @@ namespace SqlServerStandIn
                 }
             }
 
-            static byte[] PreLoginResponse()
+            static string Version(XElement state)
+            {
+                return (string)state.Attribute("version") ?? "11.0.2100";
+            }
+
+            static byte[] PreLoginResponse(string version)
             {
                 // VERSION, ENCRYPTION (not supported), INSTOPT, THREADID, MARS.
-                var options = new[] { new byte[] { 11, 0, 0x08, 0x34, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, new byte[0], new byte[] { 0 } };
+                var options = new[] { Tokens.VersionBytes(version).Concat(new byte[2]).ToArray(), new byte[] { 2 }, new byte[] { 0 }, new byte[0], new byte[] { 0 } };
                 var data = new List<byte>();
                 int offset = options.Length * 5 + 1;
                 for (int i = 0; i < options.Length; i++)
@@ -213,7 +218,7 @@ namespace SqlServerStandIn
                 database = name;
                 tokens.Collation(Collations.Bytes((string)state.Attribute("collation")));
                 tokens.Message(false, 5701, 2, 0, "Changed database context to '" + name + "'.");
-                tokens.LoginAck(tdsVersion, (string)state.Attribute("version") ?? "11.0.2100");
+                tokens.LoginAck(tdsVersion, Version(state));
                 tokens.EnvChange(4, "4096", "4096");
                 tokens.Done(0, 0);
                 return tokens.ToArray();

@@ -130,14 +130,20 @@ namespace SqlServerStandIn
 
         public void LoginAck(uint tdsVersion, string version)
         {
-            string[] parts = version.Split('.');
             writer.Write((byte)0xAD);
             writer.Write((ushort)(1 + 4 + 1 + 2 * "Microsoft SQL Server".Length + 4));
             writer.Write((byte)1);
             writer.Write(new[] { (byte)(tdsVersion >> 24), (byte)(tdsVersion >> 16), (byte)(tdsVersion >> 8), (byte)tdsVersion });
             Text1("Microsoft SQL Server");
+            writer.Write(VersionBytes(version));
+        }
+
+        /// <summary>Major, minor and build (big-endian) of a version such as 11.0.2100.60.</summary>
+        public static byte[] VersionBytes(string version)
+        {
+            string[] parts = version.Split('.');
             int build = parts.Length > 2 ? int.Parse(parts[2]) : 0;
-            writer.Write(new[] { byte.Parse(parts[0]), parts.Length > 1 ? byte.Parse(parts[1]) : (byte)0, (byte)(build >> 8), (byte)build });
+            return new[] { byte.Parse(parts[0]), parts.Length > 1 ? byte.Parse(parts[1]) : (byte)0, (byte)(build >> 8), (byte)build };
         }
 
         public void Sspi(byte[] token)

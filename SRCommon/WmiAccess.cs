@@ -165,9 +165,10 @@ namespace SRCommon
             result.Columns.Add("Value", typeof(string));
             foreach (DataRow entry in entries.Rows)
             {
-                ManagementObject account = new ManagementObject(scope, new ManagementPath(entry["Trustee"].ToString()), null);
+                string trustee = entry["Trustee"].ToString();
+                ManagementObject account = new ManagementObject(scope, new ManagementPath(trustee), null);
                 account.Get();
-                result.Rows.Add(account["AccountName"] ?? KeyOf(entry["Trustee"].ToString(), "SID"), entry["AccessMask"].ToString());
+                result.Rows.Add(account["AccountName"] ?? KeyOf(trustee, "SID"), entry["AccessMask"].ToString());
             }
             return result;
         }

@@ -195,15 +195,12 @@ namespace WindowsManagement
                 row.FirstOrDefault(p => string.Equals(p.Key, n, StringComparison.OrdinalIgnoreCase)).Value)).ToList()).ToList();
         }
 
-        /// <summary>The properties of the instance that an object path (Class.Key="v",Key2=5) names by its keys, or null.</summary>
+        /// <summary>The properties of the instance that an object path (Class.Key="v") names by its key, or null.</summary>
         public List<KeyValuePair<string, object>> ByPath(string objectPath)
         {
-            string relative = RelativePath(objectPath);
-            string className = relative.Split('.')[0];
-            var keys = Regex.Matches(relative.Substring(className.Length), "(\\w+)=(?:\"((?:[^\"\\\\]|\\\\.)*)\"|([^,]*))").Cast<Match>()
-                .Select(k => new { Name = k.Groups[1].Value, Value = Regex.Replace(k.Groups[2].Value + k.Groups[3].Value, @"\\(.)", "$1") }).ToList();
-            return Read(className).FirstOrDefault(row => keys.All(k => row.Any(p => string.Equals(p.Key, k.Name, StringComparison.OrdinalIgnoreCase) &&
-                string.Equals(Convert.ToString(p.Value, CultureInfo.InvariantCulture), k.Value, StringComparison.OrdinalIgnoreCase))));
+            string[] classAndKey = RelativePath(objectPath).Split(new[] { '.' }, 2);
+            var keys = Conditions(classAndKey.Length > 1 ? classAndKey[1] : string.Empty);
+            return Read(classAndKey[0]).FirstOrDefault(row => keys.All(k => k(row)));
         }
 
         /// <summary>An object path without its \\server\namespace: part.</summary>

@@ -349,7 +349,6 @@ namespace DetectorLibrary.DetectorHandlers
                 DataTable NetworkConfigTable2 = cache[new WMITableKey( NetworkAdapterConfigurationClass,where)];
                 NetworkConfigTable.Merge(NetworkConfigTable2);
 
-                string tmpIP = string.Empty;
                 string NetConnectionStatus = string.Empty;
                 bool nonDHCPInUse = false;
                 
@@ -371,8 +370,6 @@ namespace DetectorLibrary.DetectorHandlers
                         	Logger.Debug("Checking connectionName : "+connectionName);
                         	if (connectionName != string.Empty)
                             {
-		                        tmpIP = NetworkInterfaceEntry["IPAddress"].ToString();
-
 								// The bare-MAC key is added first, so a second configuration row
 								// with the same MAC throws here and nothing is stored for that
 								// row.

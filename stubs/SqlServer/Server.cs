@@ -169,21 +169,21 @@ namespace SqlServerStandIn
                 string user = Text(message, 40);
                 byte[] password = message.Skip(BitConverter.ToUInt16(message, 44)).Take(BitConverter.ToUInt16(message, 46) * 2)
                     .Select(b => { b ^= 0xA5; return (byte)((b << 4) | (b >> 4)); }).ToArray();
-                XElement entry = Login(user);
+                XElement entry = Login(server.Load(), user);
                 if (entry == null || (string)entry.Attribute("password") != Encoding.Unicode.GetString(password))
                     return LoginFailed(user);
                 return LoggedIn(user);
             }
 
-            XElement Login(string name)
+            static XElement Login(XElement state, string name)
             {
-                return server.Load().Elements("login").FirstOrDefault(l => string.Equals((string)l.Attribute("name"), name, StringComparison.OrdinalIgnoreCase));
+                return state.Elements("login").FirstOrDefault(l => string.Equals((string)l.Attribute("name"), name, StringComparison.OrdinalIgnoreCase));
             }
 
             byte[] Authenticate(byte[] authenticate)
             {
                 string user = Ntlm.UserOf(authenticate);
-                if (Login(user) == null)
+                if (Login(server.Load(), user) == null)
                     return LoginFailed(user);
                 return LoggedIn(user, spnego ? Ntlm.ToSpnego(null, true) : null);
             }
@@ -231,7 +231,11 @@ namespace SqlServerStandIn
 
             bool InRole(XElement state, string role)
             {
-                XElement entry = state.Elements("login").FirstOrDefault(l => string.Equals((string)l.Attribute("name"), login, StringComparison.OrdinalIgnoreCase));
+                return HasRole(Login(state, login), role);
+            }
+
+            static bool HasRole(XElement entry, string role)
+            {
                 string roles = entry == null ? "" : (string)entry.Attribute("roles") ?? "";
                 return roles.Split(',').Any(r => string.Equals(r.Trim(), role, StringComparison.OrdinalIgnoreCase));
             }
@@ -279,7 +283,7 @@ namespace SqlServerStandIn
                 {
                     string role = m.Groups[1].Value;
                     var rows = state.Elements("login")
-                        .Where(l => ((string)l.Attribute("roles") ?? "").Split(',').Any(r => string.Equals(r.Trim(), role, StringComparison.OrdinalIgnoreCase)))
+                        .Where(l => HasRole(l, role))
                         .Select(l => new object[] { role, (string)l.Attribute("name"), Encoding.UTF8.GetBytes((string)l.Attribute("name")) }).ToList();
                     Result(tokens, new[] { new Column("ServerRole", typeof(string)), new Column("MemberName", typeof(string)), new Column("MemberSID", typeof(byte[])) }, rows);
                 }

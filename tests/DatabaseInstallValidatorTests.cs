@@ -83,6 +83,8 @@ namespace Tests
             Assert.Equal(255, Validate("ACCOUNT_TYPE=dmsa", out string badType));
             Assert.Contains("It must be IMSA or DMSA. Provided account type value = dmsa", badType);
             Assert.Contains("Validation failed", badType);
+            Assert.Equal(255, Validate("ACCOUNT_TYPE=DMSA", out string noConnectivityOnly));
+            Assert.Contains("CONNECTIVITY_ONLY must be given", noConnectivityOnly);
 
             using (var accounts = new Accounts())
             {

@@ -32,6 +32,12 @@ namespace Tests
             {
                 Assert.Equal(9, Support.Run("DetectorDevices.exe", "127.0.0.1 " + accounts.User + " wrong g", new Dictionary<string, string>(), out _));
                 Assert.Equal(9, Support.Run("DetectorDevices.exe", "127.0.0.1 " + accounts.User, new Dictionary<string, string>(), out _));
+                // Output that is no table fails the run and stays in the results file.
+                string host = Support.Host(Support.TempDir());
+                File.WriteAllText(Path.Combine(host, "detector.sh"), "#!/bin/sh\necho not a table\n");
+                Assert.Equal(9, Support.Run(Path.Combine(host, "DetectorDevices.exe"), "127.0.0.1 " + accounts.User + " " + Accounts.Password + " g /rm",
+                    new Dictionary<string, string>(), out _));
+                Assert.Equal("not a table", File.ReadAllText(Path.Combine(host, "current.xml")).Trim());
             }
         }
     }

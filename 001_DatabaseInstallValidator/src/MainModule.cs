@@ -383,9 +383,9 @@ namespace DatabaseInstallValidator
         }
 
         /// <summary>
-        /// Returns -1 for an unknown account type, otherwise the number of failed tests, with 0
-        /// meaning success; Main uses this value as the process exit code. The account type match
-        /// is case-sensitive.
+        /// Returns -1 for an unknown account type or a DMSA run without CONNECTIVITY_ONLY, otherwise
+        /// the number of failed tests, with 0 meaning success; Main uses this value as the process
+        /// exit code. The account type match is case-sensitive.
         /// </summary>
         public int RunTests()
         {
@@ -396,6 +396,12 @@ namespace DatabaseInstallValidator
             }
             else if (_AccountType == "DMSA")
             {
+                if (_ConnectivityOnly == null)
+                {
+                    MessageCollector.Instance.Add(SeverityType.Critical, "CONNECTIVITY_ONLY must be given (true or false) for the DMSA account type.");
+                    MessageCollector.Instance.Add(SeverityType.Critical, "Validation failed");
+                    return -1;
+                }
                 MessageCollector.Instance.Add(SeverityType.Informational, "Initializing DMSA tests");
                 InitDMSATests();
             }

@@ -25,7 +25,7 @@ namespace DetectorDevices
             }
             catch (Exception exception)
             {
-                Object.Equals("Error on main", exception);
+                Logger.Error("Error on main", exception);
                 return 2;
             }
         }
@@ -139,6 +139,10 @@ namespace DetectorDevices
                         client.Disconnect();
                     if (sftp != null && sftp.IsConnected)
                         sftp.Disconnect();
+                    if (client != null)
+                        client.Dispose();
+                    if (sftp != null)
+                        sftp.Dispose();
                 }
 
                 extractParamsDs = new ExtractedParamsDS();
@@ -148,7 +152,8 @@ namespace DetectorDevices
                 }
                 catch (Exception fileEx)
                 {
-                    Logger.Warn(String.Format("There was a problem to load the detection table from machine {0}", machine), fileEx);
+                    Logger.Error(String.Format("There was a problem to load the detection table from machine {0}", machine), fileEx);
+                    return 9;
                 }
                 InsertParam(extractParamsDs, "ExecutionGUID", "ExecutionGUID", executionGuid);
                 extractParamsDs.WriteXml(currentResultsFile);

@@ -149,12 +149,17 @@ namespace DatabaseInstallValidator.Tests
                     }
                     else
                     {
-                        // Only the logon token is closed here; a zero duplicate handle needs no
-                        // close.
+                        // The error is read before CloseHandle can overwrite it. Only the logon
+                        // token is closed here, and cleared so that Dispose does not close it
+                        // again; a zero duplicate handle needs no close.
+                        var err = Marshal.GetLastWin32Error();
                         if (token != IntPtr.Zero)
+                        {
                             Helper.CloseHandle(token);
+                            token = IntPtr.Zero;
+                        }
 
-                        throw new Win32Exception(string.Format("Token duplication failed with error code: {0}", Marshal.GetLastWin32Error()));
+                        throw new Win32Exception(string.Format("Token duplication failed with error code: {0}", err));
                     }
                 }
                 catch (Exception e)

@@ -31,7 +31,9 @@ namespace DatabaseInstallValidator.Tests
                 try
                 {
                     SqlConnection = new SqlConnection(ConnectivityTest.ConnectionString(ConnectionDetails));
-                    MessageCollector.Instance.Add(SeverityType.Informational, "Opening connection to {0}", SqlConnection.ConnectionString);
+                    var loggedConnectionString = new SqlConnectionStringBuilder(SqlConnection.ConnectionString);
+                    loggedConnectionString.Remove("Password");
+                    MessageCollector.Instance.Add(SeverityType.Informational, "Opening connection to {0}", loggedConnectionString.ConnectionString);
                     SqlConnection.Open();
                     // Opening the connection here also proves the connectivity before the version
                     // query runs.

@@ -51,7 +51,9 @@ namespace DatabaseInstallValidator.Tests
                 try
                 {
                     SqlConnection = new SqlConnection(ConnectivityTest.ConnectionString(ConnectionDetails));                    
-                    MessageCollector.Instance.Add(SeverityType.Informational, "Opening connection to {0}", SqlConnection.ConnectionString);
+                    var loggedConnectionString = new SqlConnectionStringBuilder(SqlConnection.ConnectionString);
+                    loggedConnectionString.Remove("Password");
+                    MessageCollector.Instance.Add(SeverityType.Informational, "Opening connection to {0}", loggedConnectionString.ConnectionString);
                     SqlConnection.Open();
                     // test() is virtual, so an SSISVersionTest runs its own SSIS check here.
                     isValid = test();

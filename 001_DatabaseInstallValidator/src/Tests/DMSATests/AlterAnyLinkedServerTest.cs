@@ -44,8 +44,11 @@ namespace DatabaseInstallValidator.Tests.DMSATests
                     // Create new sql connection object with connection string and port
                     SqlConnection = new SqlConnection(ConnectionString(ConnectionDetails));
 
-                    // The full connection string is written to the message log.
-                    MessageCollector.Instance.Add(SeverityType.Informational, "Opening connection to {0}", SqlConnection.ConnectionString);
+                    // The Password key is removed before logging so that the logged connection
+                    // string does not carry it. The live connection is unchanged.
+                    var loggedConnectionString = new SqlConnectionStringBuilder(SqlConnection.ConnectionString);
+                    loggedConnectionString.Remove("Password");
+                    MessageCollector.Instance.Add(SeverityType.Informational, "Opening connection to {0}", loggedConnectionString.ConnectionString);
                     // Open connection to sql server
                     SqlConnection.Open();
 
@@ -105,10 +108,9 @@ namespace DatabaseInstallValidator.Tests.DMSATests
         {
             try
             {
-                // Only explicit grants (state 'G') on server-level permissions are read. Rights
-                // that come only from role membership, or from a grant with grant option ('W'),
-                // are not seen.
-                string sqlText = "SELECT permission_name FROM sys.server_permissions WHERE grantee_principal_id = SUSER_ID(@userName) AND [state] = 'G'";
+                // Server-level grants (state 'G', or 'W' with grant option) are read, and the
+                // sysadmin and setupadmin fixed roles, which hold the permission, add its name.
+                string sqlText = "SELECT permission_name FROM sys.server_permissions WHERE grantee_principal_id = SUSER_ID(@userName) AND [state] IN ('G', 'W') UNION SELECT 'ALTER ANY LINKED SERVER' WHERE IS_SRVROLEMEMBER('sysadmin', @userName) = 1 OR IS_SRVROLEMEMBER('setupadmin', @userName) = 1";
                 MessageCollector.Instance.Add(SeverityType.Informational, "ALTER ANY LINKED SERVER Creating new SQL command {0}.", sqlText);
 
                 // Create SQL command object
@@ -116,7 +118,7 @@ namespace DatabaseInstallValidator.Tests.DMSATests
                 {
                     Parameters =
                     {
-                        {"@userName", SqlDbType.Text},
+                        {"@userName", SqlDbType.NVarChar},
                     }
                 };
 
@@ -134,7 +136,7 @@ namespace DatabaseInstallValidator.Tests.DMSATests
 
                 var StringOut = new StringBuilder();
 
-                // Any login with no explicit server grants at all fails here with the ALTER ANY
+                // A login with no server grants and neither role fails here with the ALTER ANY
                 // LINKED SERVER message, even though no permission names were looked at.
                 if (ds == null || ds.HasRows == false)
                 {

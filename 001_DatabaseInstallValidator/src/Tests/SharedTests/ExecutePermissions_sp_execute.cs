@@ -92,7 +92,7 @@ namespace DatabaseInstallValidator.Tests.SharedTests
                 // the SQL.
                 var existsCommand = new SqlCommand(commandText)
                 {
-                    Parameters = { { "@userName", System.Data.SqlDbType.Text } }
+                    Parameters = { { "@userName", System.Data.SqlDbType.NVarChar } }
                 };
                 existsCommand.Parameters["@userName"].Value = userName;
                 existsCommand.CommandType = CommandType.Text;

@@ -88,11 +88,11 @@ namespace DatabaseInstallValidator.Tests.SharedTests
                 var commandText = "SELECT OBJECT_NAME(p.major_id) AS [GrantedOn] FROM master.sys.database_permissions p INNER JOIN master.sys.database_principals dp ON p.grantee_principal_id = dp.principal_id WHERE OBJECT_NAME(p.major_id) = 'sp_executesql' AND p.[type] = 'EX' AND p.[state] = 'G' AND dp.[sid] = SUSER_SID(@userName)";
 
                 MessageCollector.Instance.Add(SeverityType.Informational, "Execute Permissions sp_executesql Test Creating new SQL command {0}.", commandText);
-                // The login name is passed as @userName with SqlDbType.Text, so it is never
+                // The login name is passed as @userName with SqlDbType.NVarChar, so it is never
                 // concatenated into the statement.
                 var existsCommand = new SqlCommand(commandText)
                 {
-                    Parameters = { { "@userName", System.Data.SqlDbType.Text } }
+                    Parameters = { { "@userName", System.Data.SqlDbType.NVarChar } }
                 };
                 existsCommand.Parameters["@userName"].Value = userName;
                 existsCommand.CommandType = CommandType.Text;

@@ -88,10 +88,10 @@ namespace DatabaseInstallValidator.Tests.SharedTests
                 // unknown to the server makes SUSER_SID return NULL, so no row matches.
                 var commandText = "SELECT OBJECT_NAME(p.major_id) AS [GrantedOn] FROM master.sys.database_permissions p INNER JOIN master.sys.database_principals dp ON p.grantee_principal_id = dp.principal_id WHERE OBJECT_NAME(p.major_id) = 'xp_enum_oledb_providers' AND p.[type] = 'EX' AND p.[state] = 'G' AND dp.[sid] = SUSER_SID(@userName)";
                 MessageCollector.Instance.Add(SeverityType.Informational, "Execute Permissions xp_enum_oledb_providers Test Creating new SQL command {0}.", commandText);
-                // @userName is typed as Text and filled from userName just below.
+                // @userName is typed as NVarChar and filled from userName just below.
                 var existsCommand = new SqlCommand(commandText)
                 {
-                    Parameters = { { "@userName", System.Data.SqlDbType.Text } }
+                    Parameters = { { "@userName", System.Data.SqlDbType.NVarChar } }
                 };
                 existsCommand.Parameters["@userName"].Value = userName;
                 existsCommand.CommandType = CommandType.Text;

@@ -87,7 +87,7 @@ namespace DatabaseInstallValidator.Tests.SharedTests
 				MessageCollector.Instance.Add(SeverityType.Informational,
 					"Fixed Server Roles Creating new SQL command {0}.", commandText);
 
-				var cmd = new SqlCommand(commandText){Parameters = {{"@userName", System.Data.SqlDbType.Text}}};
+				var cmd = new SqlCommand(commandText){Parameters = {{"@userName", System.Data.SqlDbType.NVarChar}}};
 				cmd.Parameters["@userName"].Value = userName;
 				cmd.CommandType = System.Data.CommandType.Text;
 				cmd.Connection = SqlConnection;

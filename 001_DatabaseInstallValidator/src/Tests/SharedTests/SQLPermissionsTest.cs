@@ -46,9 +46,11 @@ namespace DatabaseInstallValidator.Tests.SharedTests
                     // Create new sql connection object with connection string and port
                     SqlConnection = new SqlConnection(ConnectionString(ConnectionDetails));
 
-                    // The full connection string goes into the message log, so whatever
-                    // ConnectionString puts in it is recorded there too.
-                    MessageCollector.Instance.Add(SeverityType.Informational, "Opening connection to {0}", SqlConnection.ConnectionString);
+                    // The Password key is removed before logging so that the logged connection
+                    // string does not carry it. The live connection is unchanged.
+                    var loggedConnectionString = new SqlConnectionStringBuilder(SqlConnection.ConnectionString);
+                    loggedConnectionString.Remove("Password");
+                    MessageCollector.Instance.Add(SeverityType.Informational, "Opening connection to {0}", loggedConnectionString.ConnectionString);
                     // Open connection to sql server
                     SqlConnection.Open();
 
@@ -109,10 +111,9 @@ namespace DatabaseInstallValidator.Tests.SharedTests
         {
             try
             {
-                // Only explicit grants (state 'G') on server-level permissions are read. A login
-                // whose rights come only from a server role, or only via GRANT WITH GRANT OPTION
-                // (state 'W'), returns no rows and fails this check.
-                string sqlText = "SELECT permission_name FROM sys.server_permissions WHERE grantee_principal_id = SUSER_ID(@userName) AND [state] = 'G'";
+                // Server-level grants (state 'G', or 'W' with grant option) are read, and the
+                // sysadmin role, which holds every permission, adds VIEW SERVER STATE.
+                string sqlText = "SELECT permission_name FROM sys.server_permissions WHERE grantee_principal_id = SUSER_ID(@userName) AND [state] IN ('G', 'W') UNION SELECT 'VIEW SERVER STATE' WHERE IS_SRVROLEMEMBER('sysadmin', @userName) = 1";
                 MessageCollector.Instance.Add(SeverityType.Informational, "SQL Permissions Creating new SQL command {0}.", sqlText);
 
                 // Create SQL command object
@@ -120,7 +121,7 @@ namespace DatabaseInstallValidator.Tests.SharedTests
                 {
                     Parameters =
                     {
-                        {"@userName", SqlDbType.Text},
+                        {"@userName", SqlDbType.NVarChar},
                     }
                 };
 

@@ -92,7 +92,7 @@ namespace DatabaseInstallValidator.Tests.SharedTests
 
                 var existsCommand = new SqlCommand(commandText)
                 {
-                    Parameters = { { "@userName", System.Data.SqlDbType.Text } }
+                    Parameters = { { "@userName", System.Data.SqlDbType.NVarChar } }
                 };
                 // userName is bound as a parameter rather than joined into the SQL text. A null
                 // userName makes the parameter value null, so SUSER_SID receives NULL.

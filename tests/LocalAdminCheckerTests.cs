@@ -30,6 +30,12 @@ namespace Tests
                 Assert.DoesNotContain("SUCCESS", user);
 
                 Assert.Contains("Incorrect User Name or Password. Error code: 1326", Check(accounts.Admin, "wrong"));
+
+                // A log that cannot be created ends the check without a crash.
+                string dir = Support.TempDir();
+                File.Copy(Path.Combine(Support.Out, "LocalAdminChecker.exe"), Path.Combine(dir, "LocalAdminChecker.exe"));
+                Directory.CreateDirectory(Path.Combine(dir, "AdminChecker.log"));
+                Assert.Equal(0, Support.Run(Path.Combine(dir, "LocalAdminChecker.exe"), ". " + accounts.Admin + " " + Accounts.Password, new Dictionary<string, string>(), out _, dir));
             }
         }
     }

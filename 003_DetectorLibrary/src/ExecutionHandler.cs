@@ -81,15 +81,15 @@ namespace DetectorLibrary
             // output pipe buffer fills.
             string rawContents = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
+            p.Close();
             Logger.Info(string.Format("Finish Running : {0} {1}", localPath, cmdLineParams));
             return rawContents;
         }
 
         private bool stackProcessWatcher(string processName)
         {
-            // Takes the bare file name; GetProcessesByName wants it without ".exe". A name with no
-            // ".ex" makes LastIndexOf return -1 and Substring throw.
-            processName = processName.Substring(0, processName.LastIndexOf(".ex")); // Remove '.exe'
+            // Takes the bare file name; GetProcessesByName wants it without ".exe".
+            processName = Path.GetFileNameWithoutExtension(processName); // Remove '.exe'
             int idx;
             Thread.Sleep(2000); // Stop here for a while to give a chance to the process to start running.
             Process[] oProcesses = Process.GetProcessesByName(processName);
@@ -104,14 +104,16 @@ namespace DetectorLibrary
             {
                 // A stacked process was found:
                 Logger.Error(string.Format("Process {0} was stacked", processName));
-                try
+                // Every process with that name is killed, including ones not started here.
+                foreach (Process p in oProcesses)
                 {
-                    // Every process with that name is killed, including ones not started here.
-                    foreach (Process p in oProcesses)
+                    try
+                    {
                         p.Kill(); // Terminate the stacked process.
+                    }
+                    catch (Exception e)
+                    { Logger.Error("Cannot kill process " + processName, e); }
                 }
-                catch (Exception e)
-                { Logger.Error("Cannot kill process " + processName, e); }
 
                 return false;
             }

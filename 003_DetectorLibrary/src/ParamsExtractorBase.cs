@@ -174,7 +174,7 @@ namespace DetectorLibrary
                 {
                     // Rows[rowId] throws when rowId is past the end; the catch then turns that
                     // into a warning and a null result.
-                    if (wmiTable.Rows[rowId][fieldName] != null)
+                    if (wmiTable.Rows[rowId][fieldName] != null && !Convert.IsDBNull(wmiTable.Rows[rowId][fieldName]))
                     {
                         // Normal string value:
                         if (!wmiTable.Rows[rowId][fieldName].GetType().IsArray)

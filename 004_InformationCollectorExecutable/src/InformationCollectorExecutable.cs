@@ -260,19 +260,20 @@ namespace InformationCollectorExecutable
             MessageCollector.Instance.Add(SeverityType.FailureAudit, string.Format("InformationCollectorExecutable XML path is: {0}", path));
   
             // An existing file at this path is overwritten.
-            XmlTextWriter writer = new XmlTextWriter(path, System.Text.Encoding.UTF8);
-            writer.WriteStartDocument(true);
-            writer.Formatting = Formatting.Indented;
-            writer.Indentation = 2;
-            writer.WriteStartElement("configuration");
-            writer.WriteStartElement("Tests");
+            using (XmlTextWriter writer = new XmlTextWriter(path, System.Text.Encoding.UTF8))
+            {
+                writer.WriteStartDocument(true);
+                writer.Formatting = Formatting.Indented;
+                writer.Indentation = 2;
+                writer.WriteStartElement("configuration");
+                writer.WriteStartElement("Tests");
 
-            createNode(dictTestResults, writer);
+                createNode(dictTestResults, writer);
 
-            writer.WriteEndElement();
-            writer.WriteEndElement();
-            writer.WriteEndDocument();
-            writer.Close();
+                writer.WriteEndElement();
+                writer.WriteEndElement();
+                writer.WriteEndDocument();
+            }
         }
 
         /// <summary>

@@ -36,6 +36,7 @@ namespace LocalAdminChecker
                 if (args.Length != 3)
                 {
                     stream.WriteLine("ERROR: Invalid arguments for admin check");
+                    return;
                 }
 
                 // Create main logon token for admin rights
@@ -106,8 +107,8 @@ namespace LocalAdminChecker
             }
             catch (Exception e)
             {
-                stream.WriteLine("ERROR: Administrative check failed.\n Please check the IMSA user details and ensure they are correct");
-                stream.WriteLine(e.ToString());
+                stream?.WriteLine("ERROR: Administrative check failed.\n Please check the IMSA user details and ensure they are correct");
+                stream?.WriteLine(e.ToString());
             }
             finally
             {

@@ -39,7 +39,7 @@ namespace RepairWindowsHosting
 					using (var subkey = k.OpenSubKey(subkeyName))
 					{
 						if (subkey == null)
-							return;
+							continue;
 						// Keys without a DisplayName throw here and are skipped by the empty
 						// catch.
 						var sDisplayName = subkey.GetValue("DisplayName").ToString();
@@ -53,13 +53,14 @@ namespace RepairWindowsHosting
 							{
 								_swLog.WriteLine("Current version is higher than max, save uninstall string");
                                 _swLog.Flush();
-								verHosting = verBundle;
-								sUninstallString = subkey.GetValue("UninstallString").ToString();
+								string sBundleUninstallString = subkey.GetValue("UninstallString").ToString();
 								// Drops the last space-separated token so only the executable path
 								// remains. If the string has no space, LastIndexOf gives -1,
-								// Substring throws, and the empty catch skips that key.
-								int i = sUninstallString.LastIndexOf(' ');
-								sUninstallString = sUninstallString.Substring(0, i);
+								// Substring throws, and the empty catch skips that key before the
+								// max version and the uninstall string change.
+								int i = sBundleUninstallString.LastIndexOf(' ');
+								sUninstallString = sBundleUninstallString.Substring(0, i);
+								verHosting = verBundle;
 							}
 						}
 					}
@@ -77,6 +78,12 @@ namespace RepairWindowsHosting
 			}
 
 			_swLog.WriteLine("Uninstall string for repair action (after cleaning) " + sUninstallString);
+			if (sUninstallString == "")
+			{
+				_swLog.WriteLine("No windows hosting version to repair was found");
+				_swLog.Close();
+				return;
+			}
 
 			_swLog.WriteLine("Running repair");
             _swLog.Flush();
@@ -89,6 +96,8 @@ namespace RepairWindowsHosting
 
 
 			p.Start();
+			p.StandardOutput.ReadToEnd();
+			p.WaitForExit();
 
 			string sApplicationHost = Environment.ExpandEnvironmentVariables("%windir%\\System32\\inetsrv\\config\\applicationHost.config");
 			if (File.Exists(sApplicationHost))
@@ -157,8 +166,8 @@ namespace RepairWindowsHosting
 				sContent = sContent.Replace("      <add name=\"AspNetCoreModule\" />" + Environment.NewLine, "");
 				sContent = sContent.Replace("      <add name=\"AspNetCoreModule\" />", "");
 				sContent = sContent.Replace("<add name=\"AspNetCoreModule\" />", "");
-				// Rewritten as ASCII, so any non-ASCII character in the file becomes '?'.
-				StreamWriter oStreamWriter = new StreamWriter(sWebConfig, false, Encoding.ASCII);
+				// Rewritten as UTF-8 without a byte order mark, so an ASCII file keeps its bytes.
+				StreamWriter oStreamWriter = new StreamWriter(sWebConfig, false, new UTF8Encoding(false));
 				oStreamWriter.Write(sContent);
 				oStreamWriter.Close();
 			}

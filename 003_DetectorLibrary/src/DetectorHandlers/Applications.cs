@@ -327,13 +327,14 @@ namespace DetectorLibrary.DetectorHandlers
                 bool _continue = true;
                 while (_continue)
                 {
-                    // The product GUID buffer is handed to EnumFeatures and EnumPatches before the
-                    // return code is checked. On the call that ends the enumeration, the buffer
-                    // still holds the previous GUID, so that product's features and patches are
-                    // read a second time.
+                    // The product GUID buffer is read only when the call found a product. On the
+                    // call that ends the enumeration, the buffer still holds the previous GUID.
                     MsiError e = MsiEnumProducts(iProductIndex, lpProductBuf);
-                    paramItems.AddRange(EnumFeatures(lpProductBuf.ToString()));
-                    paramItems.AddRange(EnumPatches(lpProductBuf.ToString()));
+                    if (e == MsiError.Success)
+                    {
+                        paramItems.AddRange(EnumFeatures(lpProductBuf.ToString()));
+                        paramItems.AddRange(EnumPatches(lpProductBuf.ToString()));
+                    }
 
                     // The loop stops on NoMoreItems, on InvalidParameter or once the index passes
                     // 1000, so at most 1002 calls are made.
@@ -601,7 +602,10 @@ namespace DetectorLibrary.DetectorHandlers
                         // treated as a stub and skipped. With more values it is kept and named by
                         // its key.
                         if (displayName == string.Empty && uninstallString == string.Empty && valueCount <= 3)
+                        {
+                            itemKey.Close(false);
                             continue;
+                        }
 
                         if (displayName == string.Empty)
                             displayName = appName;
@@ -630,6 +634,7 @@ namespace DetectorLibrary.DetectorHandlers
                             }
                             else
                             {
+                                itemKey.Close(false);
                                 continue; //already contains for the same display name the current version or later
                             }
                         }

@@ -474,7 +474,7 @@ namespace DetectorLibrary.DetectorHandlers
                     paramItems.Add(ExtractSingleRowParam("MemorySlotSection" + i.ToString(), "PositionInRow", table, "PositionInRow", i));
                     paramItems.Add(ExtractSingleRowParam("MemorySlotSection" + i.ToString(), "Speed", table, "Speed", i));
                     paramItems.Add(ExtractSingleRowParam("MemorySlotSection" + i.ToString(), "TotalWidth", table, "TotalWidth", i));
-                    paramItems.Add(ExtractSingleRowParam("MemorySlotSection" + i.ToString(), "TotalWidth:", table, "TotalWidth", i));
+                    paramItems.Add(ExtractSingleRowParam("MemorySlotSection" + i.ToString(), "DataWidth", table, "DataWidth", i));
                     paramItems.Add(ExtractSingleRowParam("MemorySlotSection" + i.ToString(), "Status", table, "Status", i));
                 }
                 return paramItems;

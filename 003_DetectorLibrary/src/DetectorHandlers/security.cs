@@ -93,7 +93,14 @@ namespace DetectorLibrary.DetectorHandlers
 				{
 					string curName = row["name"].ToString();
 					// The root path needs a trailing backslash, e.g. "C:" becomes "C:\".
-					retVal.AddRange(GetPriviliges(curName +"\\"));
+					try
+					{
+						retVal.AddRange(GetPriviliges(curName +"\\"));
+					}
+					catch(Exception e)
+					{
+						Logger.Error("Failed to read the access list of " + curName, e);
+					}
 				}
 			
             	return retVal;

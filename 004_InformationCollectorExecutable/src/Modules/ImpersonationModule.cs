@@ -107,16 +107,21 @@ namespace InformationCollectorExecutable.Modules
                     // handle is also passed to Helper.ImpersonationInit.
                     if (Helper.DuplicateTokenEx(token, 0x10000000u, ref securityAttributes, 2, 1, ref tokenDuplication))
                     {
-                        WindowsIdentity windowsIdentity = new WindowsIdentity(tokenDuplication);
-                        impersonatedUser = windowsIdentity.Impersonate();
+                        using (WindowsIdentity windowsIdentity = new WindowsIdentity(tokenDuplication))
+                        {
+                            impersonatedUser = windowsIdentity.Impersonate();
+                        }
                         Helper.ImpersonationInit(ref tokenDuplication);
                         Helper.IsImpersonated = true;
                     }
                     else
                     {
-                        if (!token.Equals(IntPtr.Zero))
-                            Helper.CloseHandle(token);
                         int lastError = Marshal.GetLastWin32Error();
+                        if (!token.Equals(IntPtr.Zero))
+                        {
+                            Helper.CloseHandle(token);
+                            token = IntPtr.Zero;
+                        }
                         throw new Win32Exception(String.Format("Token duplication failed with error code: {0}", lastError));
                     }
                 }

@@ -18,7 +18,7 @@ namespace Tests
             return "<ComponentsInfo>" + string.Concat(components.Select(c => string.Format("<Component Name=\"{0}\" DisplayName=\"{0}\" Version=\"{1}\" GUID=\"{2}\" ParentGUID=\"{3}\"/>", c))) + "</ComponentsInfo>";
         }
 
-        static Dictionary<string, Dictionary<string, string>> Detect()
+        static Dictionary<string, Dictionary<string, string>> Detect(bool dotNetRelease = true)
         {
             string dir = Support.TempDir();
             string plugins = Path.Combine(Support.Host(dir), "DetectorPlugin");
@@ -35,7 +35,8 @@ namespace Tests
             Support.SetRegistry(reg, uninstall + G(4), "DisplayName", "Speech", "DisplayVersion", "15.2.1.3");
             Support.SetRegistry(reg, uninstall + G(6), "DisplayName", "Tools", "DisplayVersion", "15.2.1.1");
             Support.SetRegistry(reg, @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall");
-            Support.SetRegistry(reg, @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full", "Release", 528449);
+            if (dotNetRelease)
+                Support.SetRegistry(reg, @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full", "Release", 528449);
             Support.SetRegistry(reg, @"SOFTWARE\Eclipse Adoptium\JRE\11.0.20.8");
             File.WriteAllText(Path.Combine(dir, "components.xml"), "<InstalledComponents><InstalledComponent GUID=\"" + G(1) + "\" Version=\"15.2.1.10\" Name=\"Recorder\"/></InstalledComponents>");
             Directory.CreateDirectory(Path.Combine(dir, "tmp", "CurrentPackage"));
@@ -48,7 +49,8 @@ namespace Tests
                 new[] { "Archiver Hotfix 1", "15.2.1.9", "{H3}", G(3) }, new[] { "Speech Hotfix 2", "15.2.1.3", "{H4}", G(4) }, new[] { "Mobile", "15.2.1.0", G(5), "" },
                 new[] { "OpenJDK", "11.0.16", "", "" }, new[] { "DotNet48", "4.8.0", "", "" }, new[] { "Cleanser", "15.2.1.2", G(8), "" }));
             File.WriteAllText(Path.Combine(plugins, "KitContent_1_Hotfixes.xml"), Kit(new[] { "Cleanser Hotfix 1", "15.2.1.1", "{HE1}", G(8) }, new[] { "Cleanser Hotfix 2", "15.2.1.2", "{HE2}", G(8) }));
-            File.WriteAllText(Path.Combine(plugins, "KitContent_2_Hotfixes.xml"), Kit(new[] { "Tools Hotfix 7", "15.2.1.7", "{H67}", G(6) }, new[] { "Tools Hotfix 8", "15.2.1.8", "{H68}", G(6) }));
+            File.WriteAllText(Path.Combine(plugins, "KitContent_2_Hotfixes.xml"), Kit(new[] { "Tools Hotfix 7", "15.2.1.7", "{H67}", G(6) }, new[] { "Tools Hotfix 8", "15.2.1.8", "{H68}", G(6) },
+                new[] { "Tools Hotfix 9", "", "{H69}", G(6) }));
             File.WriteAllText(Path.Combine(plugins, "BrandingInfo.xml"), "<BrandingInformation><BrandName>Syravex</BrandName></BrandingInformation>");
             Directory.CreateDirectory(Path.Combine(dir, "pf", "Server Readiness", "Installer", "DB"));
             File.WriteAllText(Path.Combine(dir, "pf", "Server Readiness", "Installer", "DB", "LastDB.xml"), "<ComponentProperties xmlns=\"http://tempuri.org/ComponentProperties.xsd\">" +
@@ -79,6 +81,9 @@ namespace Tests
             Assert.Equal("OpenJDK", skip["OpenJDK"]);
             Assert.Equal("DotNet48", skip["DotNet48"]);
             Assert.False(skip.ContainsKey(G(8)));
+
+            // Without the .NET 4 Release value, DotNet48 is installed.
+            Assert.False(Detect(false)["SkipInstall"].ContainsKey("DotNet48"));
         }
 
         [Fact]

@@ -73,11 +73,10 @@ namespace Tests
             return File.Exists("/proc/" + pid + "/stat") && !File.ReadAllText("/proc/" + pid + "/stat").Contains(") Z ");
         }
 
-        string Free(string extra)
+        string Free(string extra, string exe = "UnlockProcess64.exe")
         {
-            string status = Path.Combine(dir, "status.xml");
-            int exitCode = Support.Run("UnlockProcess64.exe", "/path " + Path.Combine(dir, "app") + " /process worker /services HelperSvc /taskschd AppTask /servicepath " +
-                status + " /log " + Path.Combine(dir, "free.log") + extra, env, out _);
+            int exitCode = Support.Run(exe, "/path " + Path.Combine(dir, "app") + " /process worker /services HelperSvc /taskschd AppTask" +
+                extra + " /log " + Path.Combine(dir, "free.log"), env, out _);
             string log = File.ReadAllText(Path.Combine(dir, "free.log"));
             Assert.True(exitCode == 0, log);
             return log;
@@ -86,7 +85,7 @@ namespace Tests
         [Fact]
         public void FreeThenRestore()
         {
-            string log = Free("");
+            string log = Free(" /servicepath " + Path.Combine(dir, "status.xml"));
             Assert.Contains("Process is appsvc PID: " + appPid + " Service Name AppSvc", log);
             Assert.False(Alive(appPid));
             Assert.False(Alive(workerPid));
@@ -110,7 +109,9 @@ namespace Tests
         [Fact]
         public void DryRunStopsAndKillsNothing()
         {
-            string log = Free(" /dry");
+            // Without /servicepath the snapshot is saved beside the program.
+            string log = Free(" /dry", Path.Combine(Support.Host(dir), "UnlockProcess64.exe"));
+            Assert.True(File.Exists(Path.Combine(dir, "host", "ServiceStatus.xml")));
             Assert.Contains("killing process worker", log);
             Assert.True(Alive(appPid));
             Assert.True(Alive(workerPid));

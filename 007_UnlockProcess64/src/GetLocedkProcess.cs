@@ -37,14 +37,15 @@ namespace UnlockProcess64
                 process.StartInfo.FileName = @"handle.exe";
                 // -accepteula is passed on every call so the tool does not stop and wait for an
                 // interactive licence prompt.
-                process.StartInfo.Arguments = "-accepteula " + filename;
+                process.StartInfo.Arguments = "-accepteula \"" + filename + "\"";
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
                 process.Start();
-                // Output is read only after the tool exits. If handle.exe writes more than the
-                // pipe buffer holds, both sides wait on each other.
-                process.WaitForExit();
+                // Output is read before waiting for the tool to exit, so a full pipe buffer
+                // cannot stop it.
                 string strOutput = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                process.Close();
                 // The list is cleared only after handle.exe has finished, so the previous result
                 // stays intact while the tool runs.
                 myProcessArray.Clear();
@@ -54,8 +55,15 @@ namespace UnlockProcess64
                 foreach (Match match in Regex.Matches(strOutput, regex_pattern))
                 {
                     // The process may have exited since handle.exe listed it. GetProcessById then
-                    // throws, and the catch below abandons the whole scan.
-                    myProcess = Process.GetProcessById(int.Parse(match.Value));
+                    // throws, and that process is skipped.
+                    try
+                    {
+                        myProcess = Process.GetProcessById(int.Parse(match.Value));
+                    }
+                    catch (ArgumentException)
+                    {
+                        continue;
+                    }
                     if (!IsExist(myProcess))
                     {
                       myProcessArray.Add(myProcess);
@@ -69,7 +77,7 @@ namespace UnlockProcess64
                                                pp.ProcessName.ToLower() != "svchost" &&
                                                pp.ProcessName.ToLower() != "system"; pp = GetParentProcess(pp.Id.ToString()))
                       {
-                          if (!myProcessArray.Contains(pp))
+                          if (!IsExist(pp))
                           {
                               myProcessArray.Add(pp);
                               Console.WriteLine(@"parrent Process Name {0} (Pid={1}) ", pp.ProcessName, pp.Id);
@@ -173,7 +181,7 @@ namespace UnlockProcess64
                                                         pp.ProcessName.ToLower() != "svchost" &&
                                                         pp.ProcessName.ToLower() != "system"; pp = GetParentProcess(pp.Id.ToString()))
                                 {
-                                    if (!myProcessArray.Contains(pp))
+                                    if (!IsExist(pp))
                                     {
                                         myProcessArray.Add(pp);
                                     }
@@ -205,7 +213,7 @@ namespace UnlockProcess64
                             // it.
                             if (Mods[j].FileName.ToLower().Contains(strFile.ToLower()))
                             {
-                                if (!myProcessArray.Contains(myProcess))
+                                if (!IsExist(myProcess))
                                 {
 
                                     myProcessArray.Add(myProcess);
@@ -215,7 +223,7 @@ namespace UnlockProcess64
                                                             pp.ProcessName.ToLower() != "svchost" &&
                                                             pp.ProcessName.ToLower() != "system"; pp = GetParentProcess(pp.Id.ToString()))
                                     {
-                                        if (!myProcessArray.Contains(pp))
+                                        if (!IsExist(pp))
                                         {
                                             myProcessArray.Add(pp);
                                         }
@@ -349,8 +357,8 @@ namespace UnlockProcess64
 
         /// <summary>
         /// Returns live processes whose Description matches the WQL LIKE pattern. One process that
-        /// fails to resolve is skipped without dropping the rest. Returns null only if the query
-        /// itself fails.
+        /// fails to resolve is skipped without dropping the rest. If the query itself fails, the
+        /// processes found so far are returned.
         /// </summary>
         public static ArrayList GetProcessByDescription(string description)
         {
@@ -380,7 +388,7 @@ namespace UnlockProcess64
             catch (Exception ex)
             {
                 Console.Write("GetProcessByDescription Exception {0}", ex.Message);
-                return null;
+                return ProcessList;
             }
 
             return ProcessList;

@@ -29,7 +29,7 @@ namespace UnlockProcess64
             string[] ProcessList = null;
             string processs = string.Empty;
             string description = string.Empty;
-            string ServiceStatusFileName = string.Empty;
+            string ServiceStatusFileName = "ServiceStatus.xml";
             string TasksName = string.Empty;
             string[] ServiceList = null;
             bool Enable = false;
@@ -153,7 +153,7 @@ namespace UnlockProcess64
 
 
                 // The status file defaults to the executable's folder. With no /service switch
-                // this is the base directory path itself.
+                // it is ServiceStatus.xml there.
                 if ( !Path.IsPathRooted(ServiceStatusFileName))
                 {
                     ServiceStatusFileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ServiceStatusFileName);
@@ -360,7 +360,7 @@ namespace UnlockProcess64
                         catch (ArgumentException ) { }
                         try
                         {
-                            if (process.ProcessName.ToLower() == "svchost")
+                            if (process != null && process.ProcessName.ToLower() == "svchost")
                             {
                                 Console.WriteLine(" process is {0} skipping ...", process.ProcessName);
                                 continue;
@@ -766,6 +766,7 @@ namespace UnlockProcess64
                         {
                             delyedStartup = false;
                         }
+                        subKey.Close();
                     }
                     else
                     {

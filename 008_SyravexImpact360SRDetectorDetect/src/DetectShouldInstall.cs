@@ -268,7 +268,9 @@ namespace Syravex.Impact360.SRDetector.DetectShouldInstall
                             Logger.Debug($"Insert into section {sectionName} , ValueName = {valueName}, Value = {val}");
                             detectorTable.ChangeParam(LATEST_BUNDLE_INSTALLED_SECTION, valueName, val.ToString());
                         }
+                        subKeyToRead.Close();
                     }
+                    keyToRead.Close();
                 }
             }
             catch (Exception e)
@@ -564,7 +566,7 @@ namespace Syravex.Impact360.SRDetector.DetectShouldInstall
                 {
                     string dotNet48version = GetDotNet48Version();
                     //if net 4.8 is eq/greter 
-                    int curDotNet48 = Int32.Parse(dotNet48version);
+                    int curDotNet48 = dotNet48version != "" ? Int32.Parse(dotNet48version) : 0;
                     // A Release value at or above 528040 counts as already satisfying DotNet48, so
                     // the component is skipped.
                     if (curDotNet48 >= 528040)
@@ -748,11 +750,13 @@ namespace Syravex.Impact360.SRDetector.DetectShouldInstall
                 Logger.Debug(@"Search OpenJDK version also in SOFTWARE\Eclipse Adoptium\JDK");
 
                 string verName = string.Empty;
-                RegistryKey rk64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                rk64 = rk64.OpenSubKey(@"SOFTWARE\Eclipse Adoptium\JDK");
+                RegistryKey rkBase = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                RegistryKey rk64 = rkBase.OpenSubKey(@"SOFTWARE\Eclipse Adoptium\JDK");
+                rkBase.Close();
                 if (rk64 != null)
                 {
                     string[] vers = rk64.GetSubKeyNames();
+                    rk64.Close();
                     foreach (string ver in vers)
                     {
                         if (ver.StartsWith(majorVer))
@@ -934,7 +938,7 @@ namespace Syravex.Impact360.SRDetector.DetectShouldInstall
                                     ComponentsInfoComponent nextComponent = contentInfo.Items[j];
                                     bool isGGTemplateNext = (nextComponent.ParentGUID != null && nextComponent.GUID.ToLower() == nextComponent.ParentGUID.ToLower());
                                     string nextGuid = GetComponentGUID(nextComponent, false, isGGTemplateNext, false);
-                                    if (guid == nextGuid)
+                                    if (guid == nextGuid && !string.IsNullOrEmpty(nextComponent.Version))
                                     {
                                         Version nextCompVer = new Version(nextComponent.Version);
                                         if (compVer < nextCompVer)

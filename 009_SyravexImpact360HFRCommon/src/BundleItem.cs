@@ -152,6 +152,11 @@ namespace Syravex.Impact360.HFR_Common
 
         }
 
+        public override int GetHashCode()
+        {
+            return string.Format("{0}|{1}|{2}|{3}|{4}", Name, DisplayName, BundleType, Version, TopOf).GetHashCode();
+        }
+
         public override String ToString()
         {
             return string.Format("Name = {0}, Version = {1}, TopOf = {2}, Type = {3}, DisplayName = {4}, ShortName = {5}", Name, Version, TopOf, BundleType, DisplayName, ShortName);

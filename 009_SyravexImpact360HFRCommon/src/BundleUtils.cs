@@ -89,7 +89,7 @@ namespace Syravex.Impact360.HFR_Common
         public static String GetPlatformName(string computerName)
         {
             RegistryKey im360InstallReg = GetImpact360InstallRegKey(computerName);
-            if (im360InstallReg != null)
+            if (im360InstallReg != null && im360InstallReg.GetValue("PlatformText") != null)
             {
                 return im360InstallReg.GetValue("PlatformText").ToString();
             }
@@ -245,6 +245,7 @@ namespace Syravex.Impact360.HFR_Common
                         Trace.TraceError(string.Format("Failed to parse installed date:{0}", strdate));
                     }
                     Trace.TraceInformation(string.Format("Finishing getting data from Subkey '{0}' .", subKey));
+                    bundleReg.Close();
                 }
                 else
                 { Trace.TraceInformation(string.Format("Subkey {0} not found. Continuing validation.", subKey)); }
@@ -334,6 +335,7 @@ namespace Syravex.Impact360.HFR_Common
                 if (im360InstallReg != null)
                 {
                     im360InstallReg.SetValue(keyName, value);
+                    im360InstallReg.Close();
                 }
                 else
                 {
@@ -344,6 +346,10 @@ namespace Syravex.Impact360.HFR_Common
             catch (Exception ex)
             {
                 throw new Exception(string.Format("Exeption occured during SetRegImpact360InstallKey:{0}", ex.ToString()));
+            }
+            finally
+            {
+                localMachine.Close();
             }
 
         }
@@ -365,6 +371,7 @@ namespace Syravex.Impact360.HFR_Common
                     string nA = string.Empty;
                     productVersion = im360InstallReg.GetValue("BrandedDisplayVersion", nA).ToString();
                     minorVersion = im360InstallReg.GetValue("BrandedDisplayMinorVersion", nA).ToString();
+                    im360InstallReg.Close();
                 }
                 else
                 {
@@ -375,6 +382,10 @@ namespace Syravex.Impact360.HFR_Common
             catch (Exception ex)
             {
                 throw new Exception(string.Format("Exeption occured during reading installed version:{0}", ex.ToString()));
+            }
+            finally
+            {
+                rootReg.Close();
             }
 
         }

@@ -366,6 +366,7 @@ namespace Syravex.Impact360.HFR_Common
             var sourceKey = parentKey.OpenSubKey(keyNameToCopy);
 
             RecurseCopyKey(sourceKey, destinationKey);
+            sourceKey.Close();
 
             return destinationKey;
         }
@@ -375,7 +376,7 @@ namespace Syravex.Impact360.HFR_Common
             //copy all the values
             foreach (string valueName in sourceKey.GetValueNames())
             {
-                object objValue = sourceKey.GetValue(valueName);
+                object objValue = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 RegistryValueKind valKind = sourceKey.GetValueKind(valueName);
                 destinationKey.SetValue(valueName, objValue, valKind);
             }
@@ -391,6 +392,8 @@ namespace Syravex.Impact360.HFR_Common
                 var sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName);
                 var destSubKey = destinationKey.CreateSubKey(sourceSubKeyName);
                 RecurseCopyKey(sourceSubKey, destSubKey);
+                sourceSubKey.Close();
+                destSubKey.Close();
             }
         }
 
